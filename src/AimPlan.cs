@@ -36,7 +36,7 @@ internal static class AimPlan
     /// later reads return the cached value.
     /// </summary>
     private static int _solidMask;
-    private static int SolidMask
+    internal static int SolidMask
     {
         get
         {

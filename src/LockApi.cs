@@ -86,7 +86,7 @@ namespace BallisticLock
             // inRange and blocked are null when shooting is inactive or out of ammo; a blocked
             // shot reads inRange true and blocked true, and an out-of-range one reads inRange
             // false and blocked false.
-            bool shootable = state != ShotInfo.State.Inactive && state != ShotInfo.State.NoAmmo;
+            bool shootable = state != ShotInfo.State.None && state != ShotInfo.State.NoAmmo;
             sb.Append(",\"inRange\":").Append(
                     !shootable ? "null" : state == ShotInfo.State.OutOfRange ? "false" : "true")
                 .Append(",\"blocked\":").Append(

@@ -186,6 +186,8 @@ namespace BallisticLock
         // run after everything else in the frame has moved
         private void LateUpdate() => Trajectory.Tick(Player.m_localPlayer);
 
+        private void OnGUI() => Marker.Draw();
+
         /// <summary>
         /// TargetLock runs before HitTracker in the same frame, and both get the same local player
         /// reference.
