@@ -3,7 +3,9 @@
  * gravity-and-drag model and reports how far above the target height it passes at the target's
  * horizontal distance. Solve scans upward from −85° until that error first turns non-negative,
  * then bisects the last interval, so it returns the lower, flatter of the possible arcs. When no
- * angle reaches, it returns the elevation that came closest, with its flight time.
+ * angle reaches, it returns the elevation that came closest, with its flight time: the highest
+ * one passing below the point, or, when no shot even gets as far as the point, the one whose shot
+ * gets farthest toward it (the straight line to it when nothing bends the flight).
  */
 namespace BallisticLock
 {
@@ -40,7 +42,7 @@ namespace BallisticLock
             for (float hi = lo + ScanStep; hi <= MaxElevation + 0.001f; hi += ScanStep)
             {
                 float hiErr = HeightError(speed, hi, x, y, gravity, drag, dt, maxSteps, out _);
-                // Keeps the closest miss, which is returned if no angle reaches.
+                // Keeps the closest miss, which is returned if no angle reaches but some shot gets as far.
                 if (hiErr > bestErr) { bestErr = hiErr; best = hi; }
                 // The first sign change is taken, so a higher arc that would also hit is never
                 // searched.
@@ -60,9 +62,34 @@ namespace BallisticLock
                 }
                 lo = hi;
             }
+            // No shot gets as far as the point: the straight line to it, unless a scanned
+            // elevation's shot gets farther toward it.
+            if (float.IsNegativeInfinity(bestErr))
+            {
+                best = (float)(System.Math.Atan2(y, x) * 180.0 / System.Math.PI);
+                float bestProgress = Progress(speed, best, x, y, gravity, drag, dt, maxSteps);
+                for (float e = -MaxElevation; e <= MaxElevation + 0.001f; e += ScanStep)
+                {
+                    float progress = Progress(speed, e, x, y, gravity, drag, dt, maxSteps);
+                    if (progress > bestProgress) { bestProgress = progress; best = e; }
+                }
+            }
             elevation = best;
             HeightError(speed, elevation, x, y, gravity, drag, dt, maxSteps, out flightTime);
             return false;
+        }
+
+        private static readonly System.Collections.Generic.List<(float x, float y)> _path =
+            new System.Collections.Generic.List<(float x, float y)>();
+
+        // how far the shot gets along the line toward x,y, scaled by that line's length
+        private static float Progress(float speed, float elevationDeg, float x, float y, float gravity,
+                                      float drag, float dt, int maxSteps)
+        {
+            Reach.Path(speed, elevationDeg, gravity, drag, dt, maxSteps, x, 0.5f, _path);
+            float farthest = float.NegativeInfinity;
+            foreach ((float px, float py) in _path) farthest = System.Math.Max(farthest, px * x + py * y);
+            return farthest;
         }
 
         // how far above the aimed point the shot passes at its own range, with its flight time;

@@ -18,6 +18,11 @@ public sealed class MathTests
 
         Assert.False(Solver.Solve(20f, 10f, 0.002f, Dt, 500, 20f, 100f, out float closest, out _));
         Assert.InRange(closest, 45f, 85f);
+
+        Assert.False(Solver.Solve(30f, 0f, 0f, Dt, 100, 62f, 1f, out float straight, out _));
+        Assert.InRange(straight, 0.9f, 0.95f);
+        Assert.False(Solver.Solve(25f, 10f, 0.003f, Dt, 300, 200f, 0f, out float farthest, out _));
+        Assert.InRange(farthest, 0f, 45f);
     }
 
     [Fact]

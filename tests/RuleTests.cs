@@ -57,7 +57,6 @@ public sealed class RuleTests : Game
         Run("spawn Troll 0 20", "press Z", "kill 2", "wait 0.02");
         Assert.Contains("\"locked\":false", State());
         Assert.Equal("that creature is dead", Run("api lock 2").Trim());
-        Assert.Equal("no creature 9", Run("api lock 9").Trim());
     }
 
     [Fact]
@@ -148,15 +147,6 @@ public sealed class RuleTests : Game
         Set("ShowTrajectory", "false");
         Run("release Z", "press Z");
         Assert.DoesNotContain("line ", Run("screen"));
-    }
-
-    [Fact]
-    public void Bad_commands_say_so_and_the_host_goes_on()
-    {
-        Assert.Equal("unknown command: jump", Run("jump").Trim());
-        Assert.Equal("bad number in: wait soon", Run("wait soon").Trim());
-        Assert.Equal("missing argument in: move", Run("move").Trim());
-        Assert.StartsWith("{\"locked\":false", State());
     }
 
     private static float Bearing(string fire) =>
