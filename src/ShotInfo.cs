@@ -5,7 +5,7 @@
  * smallest bow draw. When the current draw is enough, it solves the shot again at that draw. It
  * then picks one State in fixed priority order and adds lines for the draw, the weak spot, a kill
  * estimate and the weapon and ammo names. Status, Text and Spot keep their values between
- * refreshes.
+ * refreshes; a call for another target refreshes at once.
  */
 using UnityEngine;
 
@@ -26,15 +26,18 @@ namespace BallisticLock
 
         private const float Interval = 0.1f;
         /// <summary>
-        /// Time of the next allowed refresh; earlier calls return and leave the previous values in
-        /// place.
+        /// Time of the next allowed refresh; earlier calls for the same target return and leave the
+        /// previous values in place.
         /// </summary>
         private static float _next;
+        // the target of the last refresh, null for the anchor
+        private static Character _for;
 
         internal static void Update(Player p, Character target)
         {
-            if (Time.time < _next) return;
+            if (Time.time < _next && target == _for) return;
             _next = Time.time + Interval;
+            _for = target;
             // Cleared first, so the no-weapon return below leaves no stale weak spot.
             Spot = null;
 
@@ -80,7 +83,7 @@ namespace BallisticLock
             float ropeMax = target == null && w.Grapple != null ? Anchor.RopeLength(w) : float.PositiveInfinity;
             // The first matching case wins: hook cannot attach, then out of rope, then out of
             // range, then blocked, then reaches or needs more draw.
-            if (target == null && !Anchor.Attachable)
+            if (target == null && w.Grapple != null && !Anchor.Attachable)
             {
                 Status = State.Blocked;
                 Text = $"{rangeD:0} m · " + Lang.T("the hook can't attach here", "el gancho no engancha aquí");

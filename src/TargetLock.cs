@@ -175,6 +175,7 @@ internal static class TargetLock
         if (pick >= 0)
         {
             Target = _crowd[pick];
+            ByApi = false;
             _hidden = 0f;
         }
     }

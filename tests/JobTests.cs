@@ -185,9 +185,13 @@ public sealed class JobTests : Game
     [Fact]
     public void Another_mod_locks_releases_and_reads_the_state()
     {
-        string id = Regex.Match(Run("spawn Troll 0 30"), @"id (\d+:\d+)").Groups[1].Value;
+        string id = Regex.Match(Run("equip bow", "spawn Troll 0 30"), @"id (\d+:\d+)").Groups[1].Value;
         Assert.Equal("locked", Run("api lock 1").Trim());
         Assert.StartsWith($"{{\"locked\":true,\"byApi\":true,\"target\":{{\"id\":\"{id}\",\"prefab\":\"Troll\"", State());
+        Run("spawn Deer 5 30", "api lock 2");
+        Assert.Matches("\"prefab\":\"Deer\".*\"weakSpot\":null", State());
+        Run("press B", "release B");
+        Assert.StartsWith($"{{\"locked\":true,\"byApi\":false,\"target\":{{\"id\":\"{id}\"", State());
         Run("api release");
         Assert.Contains("\"locked\":false", State());
     }
