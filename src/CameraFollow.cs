@@ -17,7 +17,7 @@ namespace BallisticLock;
 internal static class CameraFollow
 {
     // below this horizontal distance the target is straight above or below: leave the view
-    private const float TakeOverDegrees = 0.5f;
+    private const float TakeOverDistance = 0.5f;
 
     // mouse input pauses the follow until this time
     private static float _manualUntil;
@@ -90,7 +90,7 @@ internal static class CameraFollow
 
             Vector3 delta = TargetLock.LookPoint - camera.transform.position;
             Vector3 flat = new Vector3(delta.x, 0f, delta.z);
-            if (flat.magnitude < TakeOverDegrees)
+            if (flat.magnitude < TakeOverDistance)
             {
                 return;
             }
