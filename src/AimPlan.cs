@@ -223,10 +223,10 @@ internal static class AimPlan
     }
 
     /// <summary>
-    /// Reused by every PathBlocked call: Item1 is the horizontal distance along the aim bearing and
-    /// Item2 the height, both relative to the origin.
+    /// Reused by every PathBlocked call: x is the horizontal distance along the aim bearing and y
+    /// the height, both relative to the origin.
     /// </summary>
-    private static readonly List<(float, float)> _path = new List<(float, float)>();
+    private static readonly List<(float x, float y)> _path = new List<(float x, float y)>();
 
     private static bool PathBlocked(
         WeaponProfile w, float speed, float elevation,
@@ -252,7 +252,7 @@ internal static class AimPlan
         // profile index 0 is the origin itself
         for (int i = 1; i < _path.Count; i++)
         {
-            Vector3 next = origin + flat * _path[i].Item1 + Vector3.up * _path[i].Item2;
+            Vector3 next = origin + flat * _path[i].x + Vector3.up * _path[i].y;
             // The first segment that touches a solid collider reports the path blocked; trigger
             // colliders are ignored.
             if (Physics.Linecast(previous, next, SolidMask, QueryTriggerInteraction.Ignore))
@@ -386,11 +386,11 @@ internal static class AimPlan
         // Same matching as SpotLabel, but translated through Lang.T, so the two must be kept in
         // step; an unmatched name is shown raw.
         string name = spot.gameObject.name;
-        string g = name.ToLowerInvariant();
-        return g.Contains("head") ? Lang.T("head", "cabeza")
-            : g.Contains("eggs") ? Lang.T("eggs", "huevos")
-            : g.Contains("ass") ? Lang.T("tail", "cola")
-            : g.Contains("eye") ? Lang.T("eye", "ojo")
+        string lower = name.ToLowerInvariant();
+        return lower.Contains("head") ? Lang.T("head", "cabeza")
+            : lower.Contains("eggs") ? Lang.T("eggs", "huevos")
+            : lower.Contains("ass") ? Lang.T("tail", "cola")
+            : lower.Contains("eye") ? Lang.T("eye", "ojo")
             : name;
     }
 }
@@ -450,11 +450,7 @@ internal static class BallisticAim
         // Launch speed scales with the draw, so a half-drawn bow is solved with its slower speed.
         float speed = w.SpeedAt(LastDraw);
         AimPlan.Shot plan = AimPlan.ForLock(player, w, speed, spawnPoint);
-        Vector3 delta = plan.Delta;
-        float elevation = plan.Elevation;
-        float tof = plan.Time;
-        bool reachable = plan.Reachable;
-        Vector2 flat = new Vector2(delta.x, delta.z);
+        Vector2 flat = new Vector2(plan.Delta.x, plan.Delta.z);
         // Same threshold as Solve's dead-ahead case, where the elevation is not a ballistic
         // solution.
         if (flat.magnitude < 0.25f)
@@ -463,8 +459,8 @@ internal static class BallisticAim
         }
 
         // fold the attack's launch angle into the pitch
-        float pitch = Mathf.Clamp(elevation + __instance.m_launchAngle, -89f, 89f);
-        float yaw = Mathf.Atan2(delta.x, delta.z) * Mathf.Rad2Deg;
+        float pitch = Mathf.Clamp(plan.Elevation + __instance.m_launchAngle, -89f, 89f);
+        float yaw = Mathf.Atan2(plan.Delta.x, plan.Delta.z) * Mathf.Rad2Deg;
 
         // Unity's positive x rotation tips forward downward, so pitch is negated; yaw from
         // atan2(x, z) is the bearing with 0 along +Z.
@@ -475,11 +471,11 @@ internal static class BallisticAim
             Plugin.Log.LogInfo(
                 $"Shot at {(TargetLock.Target != null ? TargetLock.Target.m_name : "anchor")}: " +
                 $"speed {speed:0.0}, gravity {w.Gravity:0.00}, " +
-                $"drag {w.Drag:0.0000}, draw {LastDraw:0.00}, elevation {elevation:0.0}, " +
-                $"flight {tof:0.00}s, at {plan.Spot ?? "centre"}" +
+                $"drag {w.Drag:0.0000}, draw {LastDraw:0.00}, elevation {plan.Elevation:0.0}, " +
+                $"flight {plan.Time:0.00}s, at {plan.Spot ?? "centre"}" +
                 (plan.Spot != null ? $" x{plan.Gain:0.00}" : "") +
                 (plan.Blocked ? ", BLOCKED" : "") +
-                (reachable ? "" : ", OUT OF RANGE"));
+                (plan.Reachable ? "" : ", OUT OF RANGE"));
         }
     }
 }
