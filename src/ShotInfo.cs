@@ -45,9 +45,9 @@ namespace BallisticLock
             if (w == null)
             {
                 // no usable weapon: say which ammo is missing, if any
-                string gate = WeaponProfile.MissingAmmo(p);
-                Status = gate != null ? State.NoAmmo : State.None;
-                Text = gate != null ? Lang.T("no " + gate, "sin " + gate) : "";
+                string missing = WeaponProfile.MissingAmmo(p);
+                Status = missing != null ? State.NoAmmo : State.None;
+                Text = missing != null ? Lang.T("no " + missing, "sin " + missing) : "";
                 return;
             }
 
@@ -56,19 +56,18 @@ namespace BallisticLock
             // A bow uses its current draw fraction while drawing and 0 otherwise; any other weapon
             // counts as fully drawn.
             float charge = w.BowDraw ? (drawing ? p.GetAttackDrawPercentage() : 0f) : 1f;
-            float dt = WeaponProfile.Dt;
 
             // full-draw shot at the locked target, else at the anchor point
             var best = target != null
                 ? AimPlan.Make(p, target, w, w.SpeedAt(1f), eye)
                 : AimPlan.SolveToPoint(w, w.SpeedAt(1f), eye, Anchor.Point);
             var d = best.Delta;
-            float dfar = new Vector2(d.x, d.z).magnitude;
-            float rangeD = (best.Point - eye).magnitude;
+            float reach = new Vector2(d.x, d.z).magnitude;
+            float distance = (best.Point - eye).magnitude;
             bool fullDraw = best.Reachable;
             // Computed only for bows whose full draw reaches. Otherwise it stays NaN, and the
             // comparison below is then false.
-            float minDraw = w.BowDraw && fullDraw ? Reach.MinDraw(w.SpeedAt, w.Gravity, w.Drag, dt, w.Steps, dfar, d.y) : float.NaN;
+            float minDraw = w.BowDraw && fullDraw ? Reach.MinDraw(w.SpeedAt, w.Gravity, w.Drag, WeaponProfile.Dt, w.Steps, reach, d.y) : float.NaN;
             // Example: charge 0.5 with minDraw 0.62 gives false, which later becomes NeedsMoreDraw
             // while the full-draw plan stays in use.
             bool reaches = w.BowDraw ? fullDraw && charge >= minDraw : fullDraw;
@@ -86,22 +85,22 @@ namespace BallisticLock
             if (target == null && w.Grapple != null && !Anchor.Attachable)
             {
                 Status = State.Blocked;
-                Text = $"{rangeD:0} m · " + Lang.T("the hook can't attach here", "el gancho no engancha aquí");
+                Text = $"{distance:0} m · " + Lang.T("the hook can't attach here", "el gancho no engancha aquí");
             }
             else if (Vector3.Distance(p.transform.position, best.Point) > ropeMax)
             {
                 Status = State.OutOfRange;
-                Text = $"{rangeD:0} m · " + Lang.T($"out of rope (max {ropeMax:0} m)", $"fuera de la cuerda (máx {ropeMax:0} m)");
+                Text = $"{distance:0} m · " + Lang.T($"out of rope (max {ropeMax:0} m)", $"fuera de la cuerda (máx {ropeMax:0} m)");
             }
             else if (!fullDraw)
             {
                 Status = State.OutOfRange;
-                Text = $"{rangeD:0} m · " + Lang.T($"out of range (max {w.LevelRange:0} m)", $"fuera de alcance (máx {w.LevelRange:0} m)");
+                Text = $"{distance:0} m · " + Lang.T($"out of range (max {w.LevelRange:0} m)", $"fuera de alcance (máx {w.LevelRange:0} m)");
             }
             else if (plan.Blocked)
             {
                 Status = State.Blocked;
-                Text = $"{rangeD:0} m · " + Lang.T("obstacle in the way", "obstáculo en el camino");
+                Text = $"{distance:0} m · " + Lang.T("obstacle in the way", "obstáculo en el camino");
             }
             else
             {
@@ -110,9 +109,9 @@ namespace BallisticLock
                 // Example: charge 0.3 with minDraw 0.6 uses 0.6, the spread once the draw is
                 // enough.
                 float accuracy = w.AccuracyAt(w.BowDraw ? Mathf.Max(charge, minDraw) : 1f, p);
-                float spread = Reach.SpreadAt(rangeD, accuracy);
+                float spread = Reach.SpreadAt(distance, accuracy);
                 // Spread under 5 cm is left out of the text.
-                Text = $"{rangeD:0} m · {plan.Time:0.0} s" + (spread >= 0.05f ? $" · ±{spread:0.0} m" : "");
+                Text = $"{distance:0} m · {plan.Time:0.0} s" + (spread >= 0.05f ? $" · ±{spread:0.0} m" : "");
             }
 
             // Skipped when the shot is blocked or out of range, so a NaN minimum draw is never
